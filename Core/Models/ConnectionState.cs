@@ -1,0 +1,3 @@
+namespace ELTATOR.Core.Models;
+
+public enum ConnectionState { Disconnected, Connecting, Connected, Disconnecting, Error }
