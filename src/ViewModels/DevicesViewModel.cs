@@ -352,7 +352,7 @@ public partial class DevicesViewModel : ObservableObject
             var hwid = _settingsService.Settings.Hwid;
             await _apiClient.SetDeviceLimit(hwid, deviceId, limitGb);
             await LoadDevicesAsync();
-            StatusMessage = limitGb > 0 ? $"Лимит: {limitGb:F0} ГБ" : "Безлимит";
+            StatusMessage = limitGb > 0 ? $"Лимит: {limitGb:F1} ГБ" : "Безлимит";
         }
         catch (Exception ex)
         {
