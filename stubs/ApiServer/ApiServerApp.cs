@@ -9,6 +9,8 @@ public static class ApiServerApp
         var store = new Store(Path.Combine(AppContext.BaseDirectory, "Data"));
         app.MapStubEndpoints(store);
         app.MapConfigEndpoints(store);
+        app.MapAccountEndpoints(store);
+        app.MapPaymentEndpoints(store);
         return app;
     }
 }

@@ -14,6 +14,10 @@ public class Account
     public string VkName { get; set; } = string.Empty;
     public long GoogleUserId { get; set; }
     public string GoogleName { get; set; } = string.Empty;
+    /// <summary>A device that redeems it becomes a friend device of this account.</summary>
+    public string FriendToken { get; } = Guid.NewGuid().ToString("N");
+    /// <summary>Null until the first invite request; the page is ready from the next one on.</summary>
+    public string? InviteCode { get; set; }
 }
 
 public class Device
@@ -25,6 +29,19 @@ public class Device
     public bool Blocked { get; set; }
     public double LimitGb { get; set; }
     public DateTime? LastSeen { get; set; }
+    public bool Friend { get; set; }
+    /// <summary>A friend device the owner has not yet named and limited.</summary>
+    public bool Pending { get; set; }
+}
+
+public class Payment
+{
+    public string OrderId { get; init; } = Guid.NewGuid().ToString("N");
+    public int AccountId { get; init; }
+    public TariffItem Tariff { get; init; } = new();
+    /// <summary>pending, succeeded or canceled.</summary>
+    public string Status { get; set; } = "pending";
+    public DateTime CreatedAt { get; init; } = DateTime.UtcNow;
 }
 
 /// <summary>The server's whole state. Callers take <see cref="Gate"/> around every read and change.</summary>
@@ -34,6 +51,7 @@ public class Store
     public string DataDirectory { get; }
     public List<Account> Accounts { get; } = new();
     public List<Device> Devices { get; } = new();
+    public List<Payment> Payments { get; } = new();
 
     public Store(string dataDirectory)
     {
@@ -73,6 +91,21 @@ public class Store
         var device = DeviceOf(hwid);
         return device == null ? null : Accounts.FirstOrDefault(a => a.Id == device.AccountId);
     }
+
+    /// <summary>Runs <paramref name="action"/> on the hwid's account under <see cref="Gate"/>; an unbound hwid is refused.</summary>
+    public IResult OnAccount(string? hwid, Func<Account, IResult> action)
+    {
+        lock (Gate)
+        {
+            var account = AccountOf(hwid);
+            return account == null ? Error("Устройство не привязано к аккаунту", 403) : action(account);
+        }
+    }
+
+    public static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
+
+    /// <summary>This server's own address as the client reached it.</summary>
+    public static string BaseUrl(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 
     public static LinkStatusResponse Status(Account account) => new()
     {
