@@ -10,6 +10,8 @@ public static class ApiServerApp
         app.MapStubEndpoints(store);
         app.MapConfigEndpoints(store);
         app.MapMessageEndpoints(store);
+        app.MapAccountEndpoints(store);
+        app.MapPaymentEndpoints(store);
         return app;
     }
 }
