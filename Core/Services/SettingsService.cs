@@ -54,6 +54,13 @@ public class SettingsService
         }
     }
 
+    /// <summary>Puts a new settings instance in place (sign-out), so ReferenceEquals checks see the change, and saves it.</summary>
+    public void Replace(AppSettings settings)
+    {
+        Settings = settings;
+        Save();
+    }
+
     public void UpdateTraffic(double remaining, double total)
     {
         Settings.RemainingGb = remaining;
