@@ -12,6 +12,7 @@ public static class ApiServerApp
         app.MapMessageEndpoints(store);
         app.MapAccountEndpoints(store);
         app.MapPaymentEndpoints(store);
+        app.MapAuthEndpoints(store);
         return app;
     }
 }
