@@ -16,6 +16,8 @@ public class AuthService
 
     public event Action<string>? StatusMessage;
     public event Action<string>? PairRegistrationFailed;
+    /// <summary>The server's binding was applied (restore, recovery or a redeemed friend link).</summary>
+    public event Action? BindingRestored;
 
     public AuthService(ApiClient api, SettingsService settings, TimeSpan? pollInterval = null, TimeSpan? recoveryInterval = null)
     {
@@ -70,6 +72,7 @@ public class AuthService
         Apply(binding, false, saved);
         FileLogger.Log("Binding restored");
         StatusMessage?.Invoke("Привязка восстановлена.");
+        BindingRestored?.Invoke();
         return true;
     }
 
