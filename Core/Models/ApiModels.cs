@@ -122,3 +122,8 @@ public class LogUploadEntry
     public string Reason { get; set; } = string.Empty;
     public string SizeText { get; set; } = string.Empty;
 }
+
+public class WhitelistResponse
+{
+    public List<string> Domains { get; set; } = new();
+}

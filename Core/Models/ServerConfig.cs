@@ -8,6 +8,8 @@ public class ServerConfig
     public List<SubmarineServer> SubmarineServers { get; set; } = new();
     public XhttpConfig Xhttp { get; set; } = new();
     public BunkerSfuConfig? BunkerSfu { get; set; }
+    /// <summary>The Bunker relay, dialed as an XHTTP server.</summary>
+    public ServerEntry? Bunker { get; set; }
     public MtProtoConfig? MtProto { get; set; }
 }
 
@@ -21,6 +23,16 @@ public class ServerEntry
     public string? Transport { get; set; }
     /// <summary>vpn or x5; none means vpn.</summary>
     public string? ServerType { get; set; }
+    /// <summary>TLS / Reality server name; none means Host.</summary>
+    public string? Sni { get; set; }
+    public string? PublicKey { get; set; }
+    public string? ShortId { get; set; }
+    /// <summary>XHTTP path.</summary>
+    public string? Path { get; set; }
+    /// <summary>Hysteria2 auth password.</summary>
+    public string? Password { get; set; }
+    /// <summary>Hysteria2 salamander obfuscation password; none means no obfuscation.</summary>
+    public string? Obfs { get; set; }
 }
 
 public class SubmarineServer
@@ -29,12 +41,14 @@ public class SubmarineServer
     public string Domain { get; set; } = string.Empty;
     public string Uid { get; set; } = string.Empty;
     public bool H3 { get; set; }
+    public string Key { get; set; } = string.Empty;
 }
 
 public class XhttpConfig
 {
     public string Domain { get; set; } = string.Empty;
     public int Port { get; set; } = 443;
+    public string Path { get; set; } = "/";
 }
 
 public class BunkerSfuConfig

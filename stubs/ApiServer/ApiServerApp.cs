@@ -9,6 +9,7 @@ public static class ApiServerApp
         var store = new Store(Path.Combine(AppContext.BaseDirectory, "Data"));
         app.MapStubEndpoints(store);
         app.MapConfigEndpoints(store);
+        app.MapSessionEndpoints(store);
         return app;
     }
 }
