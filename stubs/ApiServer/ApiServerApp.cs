@@ -13,6 +13,7 @@ public static class ApiServerApp
         app.MapAccountEndpoints(store);
         app.MapPaymentEndpoints(store);
         app.MapAuthEndpoints(store);
+        app.MapSessionEndpoints(store);
         return app;
     }
 }
