@@ -294,6 +294,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<DashboardViewModel>();
         services.AddSingleton<SubscriptionViewModel>();
         services.AddSingleton<DevicesViewModel>();
+        services.AddSingleton<FriendsViewModel>();
         services.AddSingleton<SettingsViewModel>();
         // Transient: each resolution creates a new picker, whereas every other registration here
         // is shared.
