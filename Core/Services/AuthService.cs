@@ -67,7 +67,7 @@ public class AuthService
     public async Task<bool> TryRestoreBindingAsync(CancellationToken ct)
     {
         var saved = _settings.Settings;
-        var binding = await _api.GetBindingAsync(saved.Hwid, ct);
+        var binding = await _api.CheckLinkStatus(saved.Hwid, ct);
         if (binding is not { Linked: true } || !ReferenceEquals(saved, _settings.Settings)) return false;
         Apply(binding, false, saved);
         FileLogger.Log("Binding restored");

@@ -67,15 +67,6 @@ public static class AuthEndpoints
             }
         });
 
-        app.MapGet("/api/auth/binding", (string hwid) =>
-        {
-            lock (store.Gate)
-            {
-                var account = store.AccountOf(hwid);
-                return Results.Ok(account == null ? new LinkStatusResponse() : Store.Status(account));
-            }
-        });
-
         // By hand: ends a pair code's five-minute life now.
         app.MapPost("/stub/pair/expire", (CodeRequest body) =>
         {
