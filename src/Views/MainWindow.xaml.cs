@@ -39,6 +39,9 @@ namespace ELTATOR.App.Views
         public MainWindow(MainViewModel viewModel)
         {
             InitializeComponent();
+            // H.NotifyIcon creates the icon when its window loads; a --minimized start never shows
+            // the window, so it is created here.
+            TrayIcon.ForceCreate(false);
             DataContext = viewModel;
             _viewModel = viewModel;
 
