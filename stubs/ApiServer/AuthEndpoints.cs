@@ -18,7 +18,7 @@ public class SignIn
     public LinkStatusResponse? Account { get; set; }
 }
 
-/// <summary>Sign-in: pair codes, VK / Google sign-ins, their results, and the binding lookup by hwid.</summary>
+/// <summary>Sign-in: pair codes, VK / Google sign-ins and their results.</summary>
 public static class AuthEndpoints
 {
     public record PairRequest(string Code, string Hwid, string? Uuid);
