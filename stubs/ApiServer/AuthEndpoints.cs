@@ -33,8 +33,8 @@ public static class AuthEndpoints
         {
             lock (store.Gate)
             {
-                if (body.Code.Length != 8 || !body.Code.All(char.IsAsciiDigit)) return Error("bad_code");
-                if (Pending(signIns, s => s.Code == body.Code) != null) return Error("code_in_use");
+                if (body.Code.Length != 8 || !body.Code.All(char.IsAsciiDigit)) return Store.Error("bad_code");
+                if (Pending(signIns, s => s.Code == body.Code) != null) return Store.Error("code_in_use");
                 var signIn = new SignIn { Code = body.Code, Hwid = body.Hwid, Link = body.Uuid != null, Uuid = body.Uuid };
                 signIns.Add(signIn);
                 return Results.Ok(new PairRegistrationResponse { PairToken = signIn.Token });
@@ -43,7 +43,7 @@ public static class AuthEndpoints
 
         app.MapPost("/api/auth/oauth", (OAuthRequest body, HttpRequest request) =>
         {
-            if (body.Provider is not ("vk" or "google")) return Error("unknown_provider");
+            if (body.Provider is not ("vk" or "google")) return Store.Error("unknown_provider");
             lock (store.Gate)
             {
                 var signIn = new SignIn { Provider = body.Provider, Hwid = body.Hwid, Link = body.Mode == "link", Uuid = body.Uuid };
@@ -51,7 +51,7 @@ public static class AuthEndpoints
                 return Results.Ok(new OAuthStartResponse
                 {
                     State = signIn.Token,
-                    Url = $"{request.Scheme}://{request.Host}/stub/oauth/{signIn.Token}"
+                    Url = $"{Store.BaseUrl(request)}/stub/oauth/{signIn.Token}"
                 });
             }
         });
@@ -131,6 +131,4 @@ public static class AuthEndpoints
         "google" => account.GoogleUserId,
         _ => account.TelegramId
     };
-
-    private static IResult Error(string error) => Results.BadRequest(new { error });
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;
@@ -7,9 +6,7 @@ public static class ConfigEndpoints
 {
     public static void MapConfigEndpoints(this WebApplication app, Store store)
     {
-        var config = JsonSerializer.Deserialize<ServerConfig>(
-            File.ReadAllText(Path.Combine(store.DataDirectory, "servers.json")),
-            new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        var config = store.ReadData<ServerConfig>("servers.json");
 
         app.MapGet("/api/config", () => Results.Ok(config));
     }

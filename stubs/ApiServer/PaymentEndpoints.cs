@@ -2,7 +2,6 @@
 // a stand-in: its "payment page" is a plain page on this server, and a payment stays pending until
 // someone calls POST /stub/payments/{orderId}/succeeded (or /canceled) by hand. Nothing marks it
 // paid by itself.
-using System.Text.Json;
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;
@@ -13,9 +12,7 @@ public static class PaymentEndpoints
 
     public static void MapPaymentEndpoints(this WebApplication app, Store store)
     {
-        var tariffs = JsonSerializer.Deserialize<List<TariffItem>>(
-            File.ReadAllText(Path.Combine(store.DataDirectory, "tariffs.json")),
-            new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        var tariffs = store.ReadData<List<TariffItem>>("tariffs.json");
 
         app.MapGet("/api/tariffs", () => Results.Ok(tariffs));
 

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;
@@ -13,9 +12,7 @@ public static class SessionEndpoints
     public static void MapSessionEndpoints(this WebApplication app, Store store)
     {
         var beats = new Dictionary<string, Heartbeats>();
-        var whitelist = JsonSerializer.Deserialize<WhitelistResponse>(
-            File.ReadAllText(Path.Combine(store.DataDirectory, "whitelist.json")),
-            new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        var whitelist = store.ReadData<WhitelistResponse>("whitelist.json");
 
         app.MapPost("/api/heartbeat", (HeartbeatRequest body) =>
         {

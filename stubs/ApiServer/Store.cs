@@ -1,3 +1,4 @@
+using System.Text.Json;
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;
@@ -57,6 +58,11 @@ public class Store
     {
         DataDirectory = dataDirectory;
     }
+
+    /// <summary>A data file of this server's Data folder, read with the API's JSON naming.</summary>
+    public T ReadData<T>(string fileName)
+        => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(DataDirectory, fileName)),
+            new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
 
     public Account CreateAccount(double gb, int days)
     {
