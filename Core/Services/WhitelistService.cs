@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ELTATOR.Core.Helpers;
 
 namespace ELTATOR.Core.Services;
@@ -17,25 +16,14 @@ public class WhitelistService
         _cachePath = Path.Combine(settingsService.DataDirectory, "whitelist.json");
     }
 
-    public void LoadCache()
-    {
-        try
-        {
-            if (File.Exists(_cachePath))
-                Domains = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_cachePath)) ?? new List<string>();
-        }
-        catch (Exception ex)
-        {
-            FileLogger.Warning("Whitelist cache unreadable: " + ex.Message);
-        }
-    }
+    public void LoadCache() => Domains = JsonFile.Read<List<string>>(_cachePath);
 
     public async Task RefreshAsync()
     {
         var response = await _apiClient.GetWhitelistAsync();
         if (response == null) return;
         Domains = response.Domains;
-        File.WriteAllText(_cachePath, JsonSerializer.Serialize(response.Domains));
+        JsonFile.Write(_cachePath, response.Domains);
         FileLogger.Log($"Whitelist refreshed: {Domains.Count} domains");
     }
 }

@@ -74,9 +74,8 @@ public partial class MainViewModel : ObservableObject
     public async Task InitializeAsync()
     {
         // An unlinked device that did not sign out asks the server for the binding it keeps, and
-        // keeps asking in the background until it is found.
-        if (!_settingsService.Settings.IsLinked && !_settingsService.Settings.IsSignedOut)
-            _authService.StartBindingRecovery();
+        // keeps asking in the background until it is found; otherwise this does nothing.
+        _authService.StartBindingRecovery();
 
         await RefreshUserInfoAsync();
         await _messageService.RefreshAsync();
