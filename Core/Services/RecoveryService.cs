@@ -13,6 +13,8 @@ public class RecoveryService
     public void Watch(Func<Task> restart, params EngineProcess[] engines)
     {
         Unwatch();
+        // A restart that reaches Watch has its engine running: recovery is over before it reports Connected.
+        IsInRecoveryMode = false;
         _restart = restart;
         _watched = engines;
         foreach (var engine in engines) engine.Exited += OnExited;

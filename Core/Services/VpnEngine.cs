@@ -46,7 +46,7 @@ public class VpnEngine
 
     public ConnectionState State { get; private set; }
     public event Action<ConnectionState>? StateChanged;
-    /// <summary>The mode in use differs from the one asked for (auto picked a server of another kind).</summary>
+    /// <summary>The mode in use, raised on each connect that succeeds, before Connected.</summary>
     public event Action<ConnectionMode>? ModeSwitched;
     public event Action<string>? ConnectionProgress;
     public event Action<string>? AlertRequested;
@@ -158,7 +158,7 @@ public class VpnEngine
 
         IsAutoSwitching = false;
         SelectedServerDisplayName = used.Name;
-        if (!SameKind(used.Mode, mode)) ModeSwitched?.Invoke(used.Mode);
+        ModeSwitched?.Invoke(used.Mode);
         FileLogger.Log($"Connected: {used.Name} ({used.Mode})");
         SetState(ConnectionState.Connected);
     }
@@ -194,11 +194,11 @@ public class VpnEngine
             .OrderBy(c => mode != ConnectionMode.Auto && SameKind(c.Mode, mode) ? 0 : 1).ToList();
     }
 
-    /// <summary>Every server in the picker's order, with the picker's uids.</summary>
+    /// <summary>Every server in the picker's order, with the picker's uids, each section from the picker's source.</summary>
     private List<Candidate> Candidates(ServerConfig config)
     {
         var uuid = _settingsService.Settings.Uuid;
-        var source = config.AllServers.Count > 0 ? config.AllServers : config.RealityServers;
+        var source = config.AllServers;
         bool Is(ServerEntry s, string transport, string? type = null)
             => (s.Transport ?? "reality").Equals(transport, StringComparison.OrdinalIgnoreCase)
                && (type == null || (s.ServerType ?? "vpn").Equals(type, StringComparison.OrdinalIgnoreCase));
@@ -206,9 +206,13 @@ public class VpnEngine
             => new(s.Name, uid, mode, s.Host, (port, uplink) => { _xray.Start(_generator.Generate(s, uuid, port, uplink)); return _xray; });
 
         var list = new List<Candidate>();
-        list.AddRange(source.Where(s => Is(s, "hysteria2")).Select(s => new Candidate(s.Name, s.Uid ?? "hy_" + s.Host,
+        var hysteria = source.Where(s => Is(s, "hysteria2")).ToList();
+        if (hysteria.Count == 0) hysteria = config.RealityServers.Where(s => Is(s, "hysteria2")).ToList();
+        var reality = source.Where(s => Is(s, "reality", "vpn")).ToList();
+        if (reality.Count == 0) reality = config.RealityServers;
+        list.AddRange(hysteria.Select(s => new Candidate(s.Name, s.Uid ?? "hy_" + s.Host,
             ConnectionMode.Hysteria2, XrayConfigGenerator.GetHysteriaDialAddress(s), (port, _) => { _hysteria.Start(s, port); return _hysteria; })));
-        list.AddRange(source.Where(s => Is(s, "reality", "vpn")).Select(s => Xray(s, s.Uid ?? "reality_" + s.Host, ConnectionMode.Reality)));
+        list.AddRange(reality.Select(s => Xray(s, s.Uid ?? "reality_" + s.Host, ConnectionMode.Reality)));
         list.AddRange(config.SubmarineServers.Select(s => new Candidate(s.Name, "submarine_" + s.Uid,
             s.H3 ? ConnectionMode.SubmarineH3 : ConnectionMode.Submarine, s.Domain,
             (port, _) => { _submarine.Start(s, uuid, port, s.H3); return _submarine; })));

@@ -333,7 +333,7 @@ public partial class DashboardViewModel : ObservableObject
                 ConnectionMode.Xhttp => "XHTTP",
                 ConnectionMode.Bunker => "Бункер",
                 ConnectionMode.Hysteria2 => "Hysteria2",
-                ConnectionMode.Submarine or ConnectionMode.Submarine2 => "Подводная лодка",
+                ConnectionMode.Submarine or ConnectionMode.Submarine2 or ConnectionMode.SubmarineH3 => "Подводная лодка",
                 _ => ""
             };
         }
@@ -352,7 +352,7 @@ public partial class DashboardViewModel : ObservableObject
             {
                 ModeLabel = _settingsService.Settings.ConnectionMode switch
                 {
-                    ConnectionMode.Submarine or ConnectionMode.Submarine2 => "Подводная лодка",
+                    ConnectionMode.Submarine or ConnectionMode.Submarine2 or ConnectionMode.SubmarineH3 => "Подводная лодка",
                     ConnectionMode.Hysteria2 => "Hysteria2",
                     ConnectionMode.Bunker => "Бункер",
                     ConnectionMode.Reality => "VPN Reality",

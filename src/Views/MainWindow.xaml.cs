@@ -46,6 +46,8 @@ namespace ELTATOR.App.Views
             _viewModel = viewModel;
 
             SetupTrayContextMenu();
+            // Shows only one of Connect and Disconnect before the first state change.
+            UpdateTrayIcon(_viewModel.DashboardVm.ConnectionState);
             BuildPaletteActions();
 
             _viewModel.DashboardVm.PropertyChanged += OnDashboardPropertyChanged;
