@@ -26,7 +26,6 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private object _currentPage;
     [ObservableProperty] private bool _isSignedIn;
-    [ObservableProperty] private int _unreadCount;
 
     public MainViewModel(
         SettingsService settingsService,
@@ -54,7 +53,6 @@ public partial class MainViewModel : ObservableObject
         AuthVm.AccountUpdated += OnAccountUpdated;
         AuthVm.SwitchAccountRequested += provider => _ = SwitchAccountAsync(provider);
         _authService.BindingRestored += () => OnUiThread(OnAccountUpdated);
-        _messageService.UnreadChanged += () => OnUiThread(UpdateUnreadCount);
         SingleInstanceHelper.MessageReceived += message => OnUiThread(() => _ = HandleUrlAsync(message));
 
         _currentPage = AuthVm;
@@ -79,7 +77,6 @@ public partial class MainViewModel : ObservableObject
 
         await RefreshUserInfoAsync();
         await _messageService.RefreshAsync();
-        UpdateUnreadCount();
 
         var url = App.PendingUrl;
         App.PendingUrl = null;
@@ -123,12 +120,11 @@ public partial class MainViewModel : ObservableObject
         DashboardVm.LoadUserInfo();
         AuthVm.RefreshAccount();
         SettingsVm.RefreshServerSelection();
-        ShowStartPage();
+        DashboardVm.HasLinkStatus = AccountActive;
+        // A method linked from Settings stays on Settings; only the sign-in page is left.
+        if (ReferenceEquals(CurrentPage, AuthVm)) ShowStartPage();
         _ = _messageService.RefreshAsync();
     }
-
-    private void UpdateUnreadCount()
-        => UnreadCount = _messageService.GetMessagesSnapshot().Count(m => m.IsUnread);
 
     /// <summary>eltator://connect/{token}: this device becomes a friend device of the token's owner.</summary>
     private async Task HandleUrlAsync(string url)
@@ -180,7 +176,12 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void NavigateToDashboard() => Navigate(DashboardVm);
+    private void NavigateToDashboard()
+    {
+        // A payment on the Subscription page saved new traffic and expiry in the settings.
+        if (Navigate(DashboardVm))
+            DashboardVm.LoadUserInfo();
+    }
 
     [RelayCommand]
     private void NavigateToSubscription()
