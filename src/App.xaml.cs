@@ -28,6 +28,9 @@ public partial class App : System.Windows.Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Bindings read and show numbers in the user's culture, as the dialogs do.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+            new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag)));
         FileLogger.Initialize();
         FileLogger.Log("=== ELTATOR Starting ===");
         FileLogger.Log($"APP_IDENTITY version={typeof(App).Assembly.GetName().Version} path={Environment.ProcessPath} elevated={AdminHelper.IsRunningAsAdmin()}");

@@ -20,10 +20,10 @@ public partial class FriendSetupDialog : Window
             ErrorText.Text = "Введите имя";
             return;
         }
-        // "2,5" and "2.5" both read as 2.5, as in the device limit dialog.
-        if (!double.TryParse(LimitBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var limit))
+        // "2,5" and "2.5" both read as 2.5, and a negative value is refused, as in the device limit dialog.
+        if (!double.TryParse(LimitBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var limit) || limit < 0)
         {
-            ErrorText.Text = "Лимит должен быть числом";
+            ErrorText.Text = "Лимит должен быть числом не меньше 0";
             return;
         }
         FriendName = name;

@@ -120,7 +120,8 @@ public class Store
         RemainingGb = account.RemainingGb,
         TotalGb = account.TotalGb,
         Uuid = account.Uuid,
-        ExpiresAt = account.ExpiresAt.ToString("o"),
+        // UTC without an offset: the client parses it with DateTime.TryParse and compares it with UtcNow.
+        ExpiresAt = account.ExpiresAt.ToString("s"),
         TelegramId = account.TelegramId,
         VkUserId = account.VkUserId,
         VkName = account.VkName,

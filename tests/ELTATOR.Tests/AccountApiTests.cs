@@ -30,7 +30,7 @@ public class AccountApiTests : IClassFixture<StubServer>
         Assert.Equal(40, status.RemainingGb);
         Assert.Equal(40, status.TotalGb);
         Assert.False(string.IsNullOrEmpty(status.Uuid));
-        Assert.InRange(DateTime.Parse(status.ExpiresAt).ToUniversalTime(), DateTime.UtcNow.AddDays(9), DateTime.UtcNow.AddDays(11));
+        Assert.InRange(DateTime.Parse(status.ExpiresAt), DateTime.UtcNow.AddDays(9), DateTime.UtcNow.AddDays(11));
     }
 
     [Fact]

@@ -62,7 +62,7 @@ public class SubscriptionTests : IClassFixture<StubServer>
         var status = await api.CheckLinkStatus(hwid);
         Assert.Equal(100, status!.RemainingGb);
         Assert.Equal(100, status.TotalGb);
-        Assert.InRange(DateTime.Parse(status.ExpiresAt).ToUniversalTime(), DateTime.UtcNow.AddDays(59), DateTime.UtcNow.AddDays(61));
+        Assert.InRange(DateTime.Parse(status.ExpiresAt), DateTime.UtcNow.AddDays(59), DateTime.UtcNow.AddDays(61));
         var history = await api.GetPaymentHistoryAsync(hwid, 20);
         Assert.Equal(("succeeded", 299m, "50 ГБ + 30 дней"), (history.Single().Status, history.Single().Amount, history.Single().Title));
     }
