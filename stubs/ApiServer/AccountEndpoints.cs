@@ -1,3 +1,4 @@
+// Stand-in for the ELTATOR server's accounts, devices, friends and invites; in memory.
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;

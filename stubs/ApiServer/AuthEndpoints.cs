@@ -1,3 +1,4 @@
+// Stand-in for the ELTATOR server's sign-in: pair codes, browser sign-ins and bindings; in memory.
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;

@@ -1,3 +1,4 @@
+// Stand-in for the ELTATOR server's server configuration, read from Data/servers.json.
 using ELTATOR.Core.Models;
 
 namespace ELTATOR.ApiServer;

@@ -11,6 +11,7 @@ public static class SignInStandIns
     {
         app.MapPost("/stub/telegram/confirm", (TelegramConfirm body) =>
         {
+            if (body.TelegramId <= 0) return Store.Error("telegram_id_required");
             lock (store.Gate)
             {
                 var signIn = AuthEndpoints.Pending(signIns, s => s.Code == body.Code);
@@ -47,7 +48,7 @@ public static class SignInStandIns
                 if (signIn == null) return Html("<p>Ссылка недействительна.</p>", 404);
                 if (answer == "deny")
                     signIn.Status = "access_denied";
-                else if (answer == "allow" && long.TryParse(form["userId"], out var userId))
+                else if (answer == "allow" && long.TryParse(form["userId"], out var userId) && userId > 0)
                     AuthEndpoints.Confirm(store, signIn, userId, form["name"].ToString());
                 else
                     return Html("<p>Неверный ответ.</p>", 400);

@@ -1,3 +1,4 @@
+// Stand-in for the ELTATOR server's state: accounts, devices and payments, kept in memory.
 using System.Text.Json;
 using ELTATOR.Core.Models;
 

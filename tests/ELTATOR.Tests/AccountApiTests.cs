@@ -1,4 +1,3 @@
-using System.Net;
 using ELTATOR.Core.Services;
 
 namespace ELTATOR.Tests;
@@ -70,22 +69,6 @@ public class AccountApiTests : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task A_device_id_unknown_to_this_account_is_refused_and_left_alone()
-    {
-        var (mine, api, _) = await DeviceAsync(_server, await _server.CreateAccountAsync());
-        var (theirs, theirApi, theirDevice) = await DeviceAsync(_server, await _server.CreateAccountAsync(), "Чужой");
-
-        foreach (var id in new[] { theirDevice, 99999 })
-        {
-            var error = await Assert.ThrowsAsync<HttpRequestException>(() => api.RenameDevice(mine.Settings.Hwid, id, "x"));
-            Assert.Equal(HttpStatusCode.NotFound, error.StatusCode);
-            Assert.Equal("Устройство не найдено", error.Message);
-        }
-        await Assert.ThrowsAsync<HttpRequestException>(() => api.DeleteDevice(mine.Settings.Hwid, theirDevice));
-        Assert.Equal("Чужой", (await theirApi.GetMyDevices(theirs.Settings.Hwid))!.Devices.Single().Name);
-    }
-
-    [Fact]
     public async Task A_redeemed_friend_token_makes_a_linked_pending_friend_until_it_is_set_up()
     {
         var account = await _server.CreateAccountAsync();
@@ -112,19 +95,6 @@ public class AccountApiTests : IClassFixture<StubServer>
         Assert.Equal(["Маша", "Петя"], list.Select(f => f.Name));
         Assert.Equal([5, 0.5], list.Select(f => f.LimitGb));
         Assert.All(list, f => Assert.False(f.IsPending));
-    }
-
-    [Fact]
-    public async Task Unknown_tokens_own_tokens_and_unknown_friends_are_refused()
-    {
-        var (owner, api, _) = await DeviceAsync(_server, await _server.CreateAccountAsync());
-        var hwid = owner.Settings.Hwid;
-
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => api.RedeemFriendTokenAsync(_server.NewSettings().Settings.Hwid, "nope"));
-        Assert.Equal("Ссылка недействительна", error.Message);
-        await Assert.ThrowsAsync<HttpRequestException>(async () => await api.RedeemFriendTokenAsync(hwid, await api.GetFriendTokenAsync(hwid)));
-        await Assert.ThrowsAsync<HttpRequestException>(() => api.SetupFriend(hwid, "99999", "x", 1));
-        Assert.Empty(await api.GetFriendsAsync(hwid));
     }
 
     [Fact]

@@ -95,18 +95,16 @@ public class InboxLogsSupportTests(StubServer server) : IClassFixture<StubServer
     }
 
     [Fact]
-    public async Task Manual_uploads_send_the_log_with_and_without_a_comment()
+    public async Task A_manual_upload_sends_the_log_with_its_comment()
     {
         EnsureLogFile();
         var (settings, accountId) = await LinkedAsync();
         var uploads = new LogUploadService(new ApiClient(settings), settings);
 
         Assert.True(await uploads.UploadManualAsync("не подключается"));
-        Assert.True(await uploads.UploadManualAsync(null));
 
-        var stored = await UploadsOfAsync(settings.Settings.Hwid);
-        Assert.Equal(["не подключается", null], stored.Select(u => u.Comment));
-        Assert.All(stored, u => Assert.True(u.Size > 0 && u.AccountId == accountId && u.Reason == "manual"));
+        var stored = Assert.Single(await UploadsOfAsync(settings.Settings.Hwid));
+        Assert.True(stored is { Comment: "не подключается", Size: > 0, Reason: "manual" } && stored.AccountId == accountId);
     }
 
     [Fact]

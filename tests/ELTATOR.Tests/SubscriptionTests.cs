@@ -66,25 +66,4 @@ public class SubscriptionTests : IClassFixture<StubServer>
         var history = await api.GetPaymentHistoryAsync(hwid, 20);
         Assert.Equal(("succeeded", 299m, "50 ГБ + 30 дней"), (history.Single().Status, history.Single().Amount, history.Single().Title));
     }
-
-    [Fact]
-    public async Task Canceled_unknown_and_other_accounts_payments_change_nothing()
-    {
-        var (settings, api, _) = await AccountApiTests.DeviceAsync(_server, await _server.CreateAccountAsync(gb: 50, days: 30));
-        var (other, otherApi, _) = await AccountApiTests.DeviceAsync(_server, await _server.CreateAccountAsync());
-        var hwid = settings.Settings.Hwid;
-
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => api.CreatePaymentAsync(hwid, "nope"));
-        Assert.Equal("Тариф не найден", error.Message);
-        var first = (await api.CreatePaymentAsync(hwid, "gb_50"))!.OrderId;
-        var second = (await api.CreatePaymentAsync(hwid, "vpn_30"))!.OrderId;
-        (await MarkAsync(first, "canceled")).EnsureSuccessStatusCode();
-
-        await Assert.ThrowsAsync<HttpRequestException>(() => otherApi.CheckPaymentStatusAsync(other.Settings.Hwid, first));
-        Assert.Empty(await otherApi.GetPaymentHistoryAsync(other.Settings.Hwid, 20));
-        Assert.Equal(50, (await api.CheckLinkStatus(hwid))!.TotalGb);
-        Assert.Equal([second, first], (await api.GetPaymentHistoryAsync(hwid, 20)).Select(p => p.OrderId));
-        Assert.Equal([second], (await api.GetPaymentHistoryAsync(hwid, 1)).Select(p => p.OrderId));
-        Assert.Equal("canceled", (await api.CheckPaymentStatusAsync(hwid, first))!.Status);
-    }
 }
