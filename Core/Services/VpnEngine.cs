@@ -209,7 +209,7 @@ public class VpnEngine
         var hysteria = source.Where(s => Is(s, "hysteria2")).ToList();
         if (hysteria.Count == 0) hysteria = config.RealityServers.Where(s => Is(s, "hysteria2")).ToList();
         var reality = source.Where(s => Is(s, "reality", "vpn")).ToList();
-        if (reality.Count == 0) reality = config.RealityServers;
+        if (reality.Count == 0) reality = config.RealityServers.Where(s => !Is(s, "hysteria2")).ToList();
         list.AddRange(hysteria.Select(s => new Candidate(s.Name, s.Uid ?? "hy_" + s.Host,
             ConnectionMode.Hysteria2, XrayConfigGenerator.GetHysteriaDialAddress(s), (port, _) => { _hysteria.Start(s, port); return _hysteria; })));
         list.AddRange(reality.Select(s => Xray(s, s.Uid ?? "reality_" + s.Host, ConnectionMode.Reality)));

@@ -75,7 +75,7 @@ public partial class ServerPickerViewModel : ObservableObject
                 (s.Transport ?? "reality").Equals("reality", StringComparison.OrdinalIgnoreCase) &&
                 (s.ServerType ?? "vpn").Equals("vpn", StringComparison.OrdinalIgnoreCase)).ToList();
             if (realityServers == null || realityServers.Count == 0)
-                realityServers = cfg.RealityServers.ToList();
+                realityServers = cfg.RealityServers.Where(s => !(s.Transport ?? "").Equals("hysteria2", StringComparison.OrdinalIgnoreCase)).ToList();
             if (realityServers.Count > 0)
             {
                 Servers.Add(new ServerItem { Name = "VPN Reality", IsHeader = true });

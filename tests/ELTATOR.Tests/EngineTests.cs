@@ -3,6 +3,7 @@ using System.Text.Json;
 using ELTATOR.App.ViewModels;
 using ELTATOR.Core.Models;
 using ELTATOR.Core.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ELTATOR.Tests;
@@ -57,6 +58,35 @@ public class EngineTests(StubServer server) : IClassFixture<StubServer>
         var saved = new SettingsService(new HwidGenerator(), settings.DataDirectory).Settings;
         Assert.True(saved.AutoSelectServer);
         Assert.Equal(("", -1, ConnectionMode.Bunker), (saved.SelectedServerUid, saved.SelectedServerIndex, saved.ConnectionMode));
+    }
+
+    [Fact]
+    public async Task Reality_fallback_leaves_hysteria_entries_to_their_own_section()
+    {
+        await using var app = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        app.MapGet("/api/config", () => new ServerConfig
+        {
+            RealityServers =
+            [
+                new() { Name = "Hy A", Host = "127.0.0.3", Port = 8444, Transport = "hysteria2" },
+                new() { Name = "Legacy R", Host = "127.0.0.2", Port = 8443 }
+            ]
+        });
+        await app.StartAsync();
+        var settings = server.NewSettings();
+        settings.Settings.ApiBaseUrl = app.Urls.First();
+        using var sp = Services(settings);
+
+        var picker = new ServerPickerViewModel(sp.GetRequiredService<ConfigService>(), settings);
+        await picker.LoadServersAsync();
+        Assert.Equal(["#Hysteria2", "Hy A", "#VPN Reality", "Legacy R", "#Бункерный Режим", "🛡 Бункер (TURN через VK)"],
+            picker.Servers.Select(s => (s.IsHeader ? "#" : "") + s.Name));
+
+        var states = new List<ConnectionState>();
+        var engine = sp.GetRequiredService<VpnEngine>();
+        engine.StateChanged += states.Add;
+        await Assert.ThrowsAsync<FileNotFoundException>(() => engine.ConnectAsync(CancellationToken.None));
+        Assert.Equal([ConnectionState.Connecting, ConnectionState.Connecting, ConnectionState.Error], states);
     }
 
     [Fact]
