@@ -336,7 +336,8 @@ public partial class AuthViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Не удалось проверить привязку: {ex.Message}";
+            if (_restoreCts == cts)
+                StatusMessage = $"Не удалось проверить привязку: {ex.Message}";
         }
         finally
         {

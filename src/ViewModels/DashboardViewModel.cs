@@ -658,6 +658,10 @@ public partial class DashboardViewModel : ObservableObject
                     ResetSpeedCounters();
                     _sessionTimer.Start();
                     _trafficRefreshTimer.Start();
+                    // The heartbeat stopped with them; ConnectAsync starts its own.
+                    if (_connectCts == null)
+                        _heartbeatService.Start(ConnectionMode switch { ConnectionMode.Reality => "reality", ConnectionMode.Bunker => "bunker", _ => "xhttp" },
+                            NetworkMonitorService.DetectNetworkType());
                 }
             }
             else if (state == ConnectionState.Disconnected ||
@@ -673,9 +677,8 @@ public partial class DashboardViewModel : ObservableObject
     private void OnSessionTimerTick(object? sender, EventArgs e)
     {
         var elapsed = DateTime.UtcNow - _sessionStartTime;
-        // The "hh" format shows only the hours within a day, so 25 hours of uptime reads
-        // "01:00:00".
-        SessionTime = elapsed.ToString(@"hh\:mm\:ss");
+        // Whole hours, so 25 hours of uptime reads "25:00:00".
+        SessionTime = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
         UpdateSpeedStats();
     }
 

@@ -21,6 +21,7 @@ public partial class FriendsViewModel : ObservableObject
     [ObservableProperty] private string _newFriendName = string.Empty;
     [ObservableProperty] private double _newFriendLimit = 5;
     [ObservableProperty] private FriendInfo? _selectedPendingFriend;
+    [ObservableProperty] private string _statusMessage = string.Empty;
 
     public FriendsViewModel(FriendService friendService)
     {
@@ -72,10 +73,11 @@ public partial class FriendsViewModel : ObservableObject
             // Reset to the same default as the field initializer.
             NewFriendLimit = 5;
             SelectedPendingFriend = null;
+            StatusMessage = string.Empty;
             // On failure the entered name, limit and selection are kept.
             await LoadFriendsAsync();
         }
-        catch { }
+        catch (Exception ex) { StatusMessage = "Ошибка: " + ex.Message; }
     }
 
     [RelayCommand]

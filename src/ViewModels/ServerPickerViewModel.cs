@@ -15,6 +15,7 @@ public partial class ServerPickerViewModel : ObservableObject
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanSaveSelection))] private bool _autoSelect;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanSaveSelection))] private bool _isLoading;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanSaveSelection))] private int _selectedIndex = -1;
+    [ObservableProperty] private string _loadError = string.Empty;
 
     /// <summary>
     /// Header rows are never a valid choice. AutoSelect alone is enough to save.
@@ -41,6 +42,7 @@ public partial class ServerPickerViewModel : ObservableObject
         AutoSelect  = _settingsService.Settings.AutoSelectServer;
         SelectedIndex = -1;
         Servers.Clear();
+        LoadError = string.Empty;
 
         try
         {
@@ -202,7 +204,7 @@ public partial class ServerPickerViewModel : ObservableObject
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { LoadError = ex.Message; }
         finally { IsLoading = false; }
     }
 

@@ -561,7 +561,7 @@ namespace ELTATOR.App.Views
                             try { _viewModel.DashboardVm.ToggleConnectionCommand.Execute(null); } catch { }
                         });
                     }
-                    else if (state == ConnectionState.Disconnected && prev == ConnectionState.Connected)
+                    else if (state == ConnectionState.Disconnected && prev is ConnectionState.Connected or ConnectionState.Disconnecting)
                     {
                         // При отключении — только баллон в трее.
                         TrayIcon.ShowBalloonTip("ELTATOR", "⚪ VPN отключен",
