@@ -379,10 +379,10 @@ public partial class DashboardViewModel : ObservableObject
         if (_disconnectRequested || ConnectionState == ConnectionState.Disconnecting)
             return;
 
-        var asConnecting = IsConnecting
-                          || ConnectionState is ConnectionState.Connecting or ConnectionState.Connected;
+        var isConnectingOrConnected = IsConnecting
+                                      || ConnectionState is ConnectionState.Connecting or ConnectionState.Connected;
 
-        if (asConnecting)
+        if (isConnectingOrConnected)
         {
             await DisconnectAsync();
         }

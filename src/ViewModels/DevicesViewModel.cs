@@ -103,8 +103,8 @@ public partial class DevicesViewModel : ObservableObject
                     && !string.IsNullOrEmpty(data.PageUrl))
                 {
                     InviteLink = data.PageUrl!;
-                    var pngQ = QrCodeHelper.GeneratePng(data.PageUrl!, 10);
-                    InviteQrImage = LoadBitmapFromBytes(pngQ);
+                    var pngBytes = QrCodeHelper.GeneratePng(data.PageUrl!, 10);
+                    InviteQrImage = LoadBitmapFromBytes(pngBytes);
                     InviteStatus = "Ссылка готова — отправьте её другу.";
                     return;
                 }

@@ -40,10 +40,10 @@ namespace ELTATOR.App.Views
         {
             // Selection is remembered by Id because Rebuild creates new InboxItem objects, so the
             // old reference would never match.
-            long? selectedId = (List.SelectedItem as InboxItem)?.M.Id;
+            long? selectedId = (List.SelectedItem as InboxItem)?.Message.Id;
             var items = _messages.GetMessagesSnapshot().Select(m => new InboxItem
             {
-                M = m,
+                Message = m,
                 // Дата приходит в UTC — в окне показываем в локальном поясе пользователя.
                 DateText = m.CreatedAt?.ToLocalTime().ToString("dd.MM.yyyy HH:mm") ?? string.Empty,
                 UrlLabel = string.IsNullOrWhiteSpace(m.UrlLabel) ? "Подробнее" : m.UrlLabel,
@@ -60,7 +60,7 @@ namespace ELTATOR.App.Views
             // Восстанавливаем выделение после перечитывания.
             if (selectedId != null)
             {
-                var again = items.FirstOrDefault(i => i.M.Id == selectedId);
+                var again = items.FirstOrDefault(i => i.Message.Id == selectedId);
                 if (again != null) List.SelectedItem = again;
             }
         }
@@ -68,15 +68,15 @@ namespace ELTATOR.App.Views
         /// <summary>Карточка списка + презентация (Visibility/текст кнопок) для биндинга.</summary>
         public sealed class InboxItem
         {
-            public AppMessage M { get; init; } = null!;
+            public AppMessage Message { get; init; } = null!;
             public string DateText { get; init; } = string.Empty;
             public string UrlLabel { get; init; } = string.Empty;
             public Visibility LinkVisibility { get; init; } = Visibility.Collapsed;
 
-            public string Title => M.Title;
-            public string Body => M.Body;
-            public string Severity => M.Severity;
-            public bool IsUnread => M.IsUnread;
+            public string Title => Message.Title;
+            public string Body => Message.Body;
+            public string Severity => Message.Severity;
+            public bool IsUnread => Message.IsUnread;
             public Visibility UnreadDotVisibility => IsUnread ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -97,8 +97,8 @@ namespace ELTATOR.App.Views
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The ack is not awaited. The list refreshes through UnreadChanged.
-            if (List.SelectedItem is InboxItem item && item.M.IsUnread)
-                _ = _messages.AckAsync(item.M.Id, "read");
+            if (List.SelectedItem is InboxItem item && item.Message.IsUnread)
+                _ = _messages.AckAsync(item.Message.Id, "read");
         }
 
         private async void OnMarkAllRead(object sender, RoutedEventArgs e)
@@ -117,7 +117,7 @@ namespace ELTATOR.App.Views
         {
             // The template binds Tag to the whole InboxItem.
             if ((sender as Button)?.Tag is not InboxItem item) return;
-            string url = item.M.Url ?? "";
+            string url = item.Message.Url ?? "";
             if (string.IsNullOrWhiteSpace(url)) return;
             // Only http and https links reach the shell, and any other scheme is ignored silently.
             if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&

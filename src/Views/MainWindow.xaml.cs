@@ -295,9 +295,9 @@ namespace ELTATOR.App.Views
         /// </summary>
         private static T? GetService<T>() where T : class
         {
-            var provider = App.Current as App;
-            if (provider == null) return null;
-            var sp = provider.Services;
+            var app = App.Current as App;
+            if (app == null) return null;
+            var sp = app.Services;
             if (sp == null) return null;
             return sp.GetService<T>();
         }
