@@ -143,8 +143,7 @@ public partial class DevicesViewModel : ObservableObject
     {
         try
         {
-            var token = await _friendService.GetFriendTokenAsync();
-            FriendToken = token;
+            FriendToken = await _friendService.GetFriendTokenAsync();
             FriendLink = $"eltator://connect/{FriendToken}";
             var pngBytes = QrCodeHelper.GeneratePng(FriendLink, 10);
             QrCodeImage = LoadBitmapFromBytes(pngBytes);

@@ -33,8 +33,7 @@ public partial class FriendsViewModel : ObservableObject
     {
         try
         {
-            var token = await _friendService.GetFriendTokenAsync();
-            FriendToken = token;
+            FriendToken = await _friendService.GetFriendTokenAsync();
             FriendLink = $"eltator://connect/{FriendToken}";
             var pngBytes = Core.Helpers.QrCodeHelper.GeneratePng(FriendLink, 10);
             QrCodeImage = LoadBitmapFromBytes(pngBytes);

@@ -51,8 +51,8 @@ public partial class ServerPickerViewModel : ObservableObject
             var cfg = await _configService.LoadConfigAsync();
 
             // ── Hysteria2 ────────────────────────────────────────────────────
-            var hySrcHy = cfg.AllServers.Count > 0 ? cfg.AllServers : null;
-            var hysteriaServers = hySrcHy?.Where(s => (s.Transport ?? "").Equals("hysteria2", StringComparison.OrdinalIgnoreCase)).ToList();
+            var allServers = cfg.AllServers.Count > 0 ? cfg.AllServers : null;
+            var hysteriaServers = allServers?.Where(s => (s.Transport ?? "").Equals("hysteria2", StringComparison.OrdinalIgnoreCase)).ToList();
             if (hysteriaServers == null || hysteriaServers.Count == 0)
                 hysteriaServers = cfg.RealityServers.Where(s => (s.Transport ?? "").Equals("hysteria2", StringComparison.OrdinalIgnoreCase)).ToList();
             if (hysteriaServers.Count > 0)
@@ -71,9 +71,8 @@ public partial class ServerPickerViewModel : ObservableObject
             }
 
             // ── VPN Reality ──────────────────────────────────────────────────
-            var hySrc = cfg.AllServers.Count > 0 ? cfg.AllServers : null;
             // A missing Transport counts as reality and a missing ServerType as vpn.
-            var realityServers = hySrc?.Where(s =>
+            var realityServers = allServers?.Where(s =>
                 (s.Transport ?? "reality").Equals("reality", StringComparison.OrdinalIgnoreCase) &&
                 (s.ServerType ?? "vpn").Equals("vpn", StringComparison.OrdinalIgnoreCase)).ToList();
             if (realityServers == null || realityServers.Count == 0)
@@ -113,7 +112,7 @@ public partial class ServerPickerViewModel : ObservableObject
 
             // Mobile (x5) servers come only from AllServers and have no fallback. Their default
             // Uid uses the same "reality_" prefix as VPN Reality rows.
-            var x5Servers = hySrc?.Where(s =>
+            var x5Servers = allServers?.Where(s =>
                 (s.Transport ?? "reality").Equals("reality", StringComparison.OrdinalIgnoreCase) &&
                 (s.ServerType ?? "vpn").Equals("x5", StringComparison.OrdinalIgnoreCase)).ToList();
             if (x5Servers != null && x5Servers.Count > 0)
@@ -130,7 +129,7 @@ public partial class ServerPickerViewModel : ObservableObject
                     });
             }
 
-            var xhttpServers = hySrc?.Where(s =>
+            var xhttpServers = allServers?.Where(s =>
                 (s.Transport ?? "").Equals("xhttp", StringComparison.OrdinalIgnoreCase)).ToList();
             if (xhttpServers != null && xhttpServers.Count > 0)
             {
