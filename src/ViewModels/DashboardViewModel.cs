@@ -695,7 +695,7 @@ public partial class DashboardViewModel : ObservableObject
             // The adapter is looked up by name once and then cached. ResetSpeedCounters clears the
             // cache, so the next session looks the adapter up again.
             _tunInterfaceCache ??= NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(ni => ni.Name == "ELTATOR");
+                .FirstOrDefault(ni => ni.Name == Tun2SocksManager.AdapterName);
 
             if (_tunInterfaceCache == null)
             {
