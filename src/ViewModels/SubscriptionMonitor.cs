@@ -47,7 +47,7 @@ public class SubscriptionMonitor
 
             var changed = false;
 
-            // === TIER 1: Platform traffic notifications (10GB, 5GB, 1GB, 0GB) ===
+            // Traffic notifications (10GB, 5GB, 1GB, 0GB)
             var remaining = s.RemainingGb;
 
             // Reset notification flags when traffic goes above threshold (new purchase)
@@ -87,7 +87,7 @@ public class SubscriptionMonitor
                 Notify("ELTATOR", $"Трафик заканчивается. Осталось: {remaining:F1} ГБ");
             }
 
-            // === TIER 2: Subscription days notifications (15, 10, 5, 3, 1) ===
+            // Subscription days notifications (15, 10, 5, 3, 1)
             if (DateTime.TryParse(s.ExpiresAt, out var exp))
             {
                 // Fractional and negative after expiry. No branch covers days <= 0, so nothing is
