@@ -343,8 +343,8 @@ public partial class DevicesViewModel : ObservableObject
         var parts = param.Split(':');
         if (parts.Length != 2) return;
         if (!int.TryParse(parts[0], out var deviceId)) return;
-        if (!double.TryParse(parts[1], System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var limitGb)) return;
+        if (!double.TryParse(parts[1], NumberStyles.Float,
+            CultureInfo.InvariantCulture, out var limitGb)) return;
 
         try
         {

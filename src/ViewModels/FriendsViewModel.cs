@@ -83,7 +83,7 @@ public partial class FriendsViewModel : ObservableObject
     private void CopyLink()
     {
         if (!string.IsNullOrEmpty(FriendLink))
-            System.Windows.Clipboard.SetText(FriendLink);
+            Clipboard.SetText(FriendLink);
     }
 
     private static BitmapImage LoadBitmapFromBytes(byte[] pngBytes)

@@ -20,7 +20,7 @@ namespace ELTATOR.App.Views
 
         private static System.Windows.Media.Imaging.BitmapImage LoadIcon(string name)
         {
-            var img = new System.Windows.Media.Imaging.BitmapImage(new System.Uri( "pack://application:,,,/Assets/Icons/" + name));
+            var img = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/" + name));
             // Freezing makes the shared static bitmaps read-only, so every window instance and any
             // thread can use them without copying.
             img.Freeze();
@@ -34,7 +34,7 @@ namespace ELTATOR.App.Views
         /// Starts as Disconnected, so a first report of Disconnected raises no toast or balloon;
         /// only a real change of state does.
         /// </summary>
-        private ELTATOR.Core.Models.ConnectionState _lastNotifiedState = ConnectionState.Disconnected;
+        private ConnectionState _lastNotifiedState = ConnectionState.Disconnected;
 
         public MainWindow(MainViewModel viewModel)
         {
@@ -144,8 +144,8 @@ namespace ELTATOR.App.Views
             {
                 try
                 {
-                    var api = GetService<ELTATOR.Core.Services.ApiClient>();
-                    var settingsService = GetService<ELTATOR.Core.Services.SettingsService>();
+                    var api = GetService<ApiClient>();
+                    var settingsService = GetService<SettingsService>();
                     if (api != null && settingsService != null)
                     {
                         await api.SetupFriend(settingsService.Settings.Hwid, friendId, dialog.FriendName, dialog.LimitGb);
@@ -162,8 +162,8 @@ namespace ELTATOR.App.Views
 
         private void OnConnectDeviceRequested()
         {
-            var api = GetService<ELTATOR.Core.Services.ApiClient>();
-            var settingsService = GetService<ELTATOR.Core.Services.SettingsService>();
+            var api = GetService<ApiClient>();
+            var settingsService = GetService<SettingsService>();
             if (api == null || settingsService == null) return;
             var dialog = new ConnectDeviceWindow(api, settingsService) { Owner = this };
             dialog.ShowDialog();
@@ -171,7 +171,7 @@ namespace ELTATOR.App.Views
 
         private void OnTelegramMedicineRequested()
         {
-            var mtProto = GetService<ELTATOR.Core.Services.MtProtoService>();
+            var mtProto = GetService<MtProtoService>();
             if (mtProto == null) return;
             var dialog = new TelegramMedicineDialog(mtProto) { Owner = this };
             dialog.ShowDialog();
@@ -179,8 +179,8 @@ namespace ELTATOR.App.Views
 
         private void OnSupportRequested()
         {
-            var api = GetService<ELTATOR.Core.Services.ApiClient>();
-            var settingsService = GetService<ELTATOR.Core.Services.SettingsService>();
+            var api = GetService<ApiClient>();
+            var settingsService = GetService<SettingsService>();
             if (api == null || settingsService == null) return;
 
             var dialog = new SupportDialog(api, settingsService) { Owner = this };
@@ -195,7 +195,7 @@ namespace ELTATOR.App.Views
 
         private void OnDashboardServerPickerRequested()
         {
-            var picker = GetService<ELTATOR.App.ViewModels.ServerPickerViewModel>();
+            var picker = GetService<ServerPickerViewModel>();
             if (picker == null) return;
             // Taken once before the dialog opens; a state change while the picker is open does not
             // update it.
@@ -276,7 +276,7 @@ namespace ELTATOR.App.Views
         }
 
         /// <summary>Только отправка логов, без фидбэка — аккуратный тост в трее.</summary>
-        private async System.Threading.Tasks.Task SendLogsOnlyAsync()
+        private async Task SendLogsOnlyAsync()
         {
             var svc = GetService<LogUploadService>();
             if (svc == null) return;
@@ -360,16 +360,16 @@ namespace ELTATOR.App.Views
         /// <summary>
         /// ToString supplies the text the ListBox shows, since the list has no item template.
         /// </summary>
-        private sealed record PaletteItem(string Icon, string Title, System.Action Run)
+        private sealed record PaletteItem(string Icon, string Title, Action Run)
         {
             public override string ToString() => $"{Icon}   {Title}";
         }
 
-        private System.Collections.Generic.List<PaletteItem> _paletteActions = new();
+        private List<PaletteItem> _paletteActions = new();
 
         private void BuildPaletteActions()
         {
-            _paletteActions = new System.Collections.Generic.List<PaletteItem>
+            _paletteActions = new List<PaletteItem>
             {
                 new("⚡", "Подключить / Отключить", () =>
                 {
@@ -556,7 +556,7 @@ namespace ELTATOR.App.Views
                     {
                         // Clicking the toast runs the toggle, which at that moment acts as
                         // disconnect.
-                        ELTATOR.App.ToastWindow.ShowConnected(_viewModel.DashboardVm.CurrentServerName, () =>
+                        ToastWindow.ShowConnected(_viewModel.DashboardVm.CurrentServerName, () =>
                         {
                             try { _viewModel.DashboardVm.ToggleConnectionCommand.Execute(null); } catch { }
                         });
